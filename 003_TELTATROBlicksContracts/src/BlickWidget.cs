@@ -1,0 +1,3 @@
+namespace TELTATRO.Blicks.Contracts;
+
+public record BlickWidget(string Title, Type ComponentType);

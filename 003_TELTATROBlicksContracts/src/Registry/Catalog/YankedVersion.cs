@@ -1,0 +1,8 @@
+namespace TELTATRO.Blicks.Contracts.Registry.Catalog;
+
+public record YankedVersion(
+    string BlickID,
+    string? Group,
+    string? DisplayName,
+    BlickVersionInfo Version
+    );

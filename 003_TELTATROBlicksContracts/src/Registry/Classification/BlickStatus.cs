@@ -1,0 +1,11 @@
+using System.Text.Json.Serialization;
+
+namespace TELTATRO.Blicks.Contracts.Registry.Classification;
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum BlickStatus
+{
+    Candidate,
+    Release,
+    Yanked,
+}
