@@ -221,7 +221,7 @@ public sealed class BlickResolver
         }
 
         // Integrity check against the feed's sidecar.
-        VerifyHash(rootSource!, root);
+        VerifyHash(rootSource!, root, options);
 
         // Private overrides are read once, from the root package only, and applied to every
         // dependency in the closure.
@@ -327,8 +327,8 @@ public sealed class BlickResolver
                 // A bundled row carries no version, since only a lib/ name was matched, and names
                 // the covering package in CoveredBy.
                 entries.Add(bundledCopy is null
-                    ? new ClosureDependencyReport(dependencyID, Version: null, Origin: null, ClosureDisposition.Missing, Detail: "Could not be resolved from any configured source and is not bundled inside a sibling dependency.")
-                    : new ClosureDependencyReport(dependencyID, Version: null, bundledCopy.Value.Origin, ClosureDisposition.BundledInside, CoveredBy: bundledCopy.Value.CoveredBy));
+                    ? new ClosureDependencyReport(dependencyID, ResolvedVersion: null, SourceOrigin: null, ClosureDisposition.Missing, Detail: "Could not be resolved from any configured source and is not bundled inside a sibling dependency.")
+                    : new ClosureDependencyReport(dependencyID, ResolvedVersion: null, bundledCopy.Value.Origin, ClosureDisposition.BundledInside, BundledInsideMemberID: bundledCopy.Value.CoveredBy));
             }
         }
 
@@ -376,7 +376,7 @@ public sealed class BlickResolver
                 {
                     // Verified before its lib/ list is read, so a candidate whose hash does not
                     // match throws instead of being reported as a bundler.
-                    VerifyHash(candidateSource, candidatePackage);
+                    VerifyHash(candidateSource, candidatePackage, options);
                 }
                 candidateNupkg = candidatePackage?.NupkgPath;
                 // Null is cached too, so an unavailable candidate is not asked for again when the
@@ -511,7 +511,7 @@ public sealed class BlickResolver
 
         // A .sha512 sidecar published next to a .nupkg is checked here before the package is unpacked.
         // A mismatch throws — running a tampered Blick is never a graceful fallback.
-        VerifyHash(source, resolved);
+        VerifyHash(source, resolved, options);
         // Used only for the log line, which says verified when the package carries an expected
         // hash and is a .nupkg; a real mismatch has already thrown from VerifyHash above.
         bool hashChecked = !string.IsNullOrEmpty(resolved.ExpectedHash) && resolved.NupkgPath.EndsWith(".nupkg", StringComparison.OrdinalIgnoreCase);
@@ -727,7 +727,7 @@ public sealed class BlickResolver
 
             // The hash is checked before ReadLibAssemblyNames opens the package, so nothing from
             // an unverified nupkg is read or extracted.
-            VerifyHash(dependencySource!, dependency);
+            VerifyHash(dependencySource!, dependency, options);
             // Collects the shared assemblies this dependency carries in its lib/ folder, except
             // those the Blick privately overrides.
             HashSet<string> bundledSharedPlatformConflicts = BlickLayout.ReadLibAssemblyNames(dependency.NupkgPath)
@@ -1090,11 +1090,12 @@ public sealed class BlickResolver
         return (null, null);
     }
 
-    private static void VerifyHash(BlickSource source, ResolvedPackage package)
+    private static void VerifyHash(BlickSource source, ResolvedPackage package, ResolverOptions options)
     {
         // Runs before any package content is read or unpacked, in both the load and the dry-run
-        // paths; the expected hash comes from the source's resolution.
-        PackageHash.Verify(package.NupkgPath, package.ExpectedHash, RequireHash(source, package.NupkgPath));
+        // paths; the expected hash comes from the source's resolution. An absent hash is refused
+        // only when the options require content hashes as well as the source.
+        PackageHash.Verify(package.NupkgPath, package.ExpectedHash, options.RequireContentHash && RequireHash(source, package.NupkgPath));
     }
 
     /// <summary>

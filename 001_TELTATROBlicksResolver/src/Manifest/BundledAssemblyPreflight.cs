@@ -13,26 +13,6 @@ using System.Reflection.PortableExecutable;
 namespace TELTATRO.Blicks.Resolver.Manifest;
 
 /// <summary>
-/// One problem class this preflight reports: a <see cref="Blick"/> ships a bundled assembly
-/// whose compile-time reference has no supply path.
-/// </summary>
-/// <param name="BlickName">The Blick folder name (the diagnostic handle).</param>
-/// <param name="BundledAssembly">The shipped assembly that holds the reference.</param>
-/// <param name="MissingReference">The unsatisfiable compile-time reference.</param>
-public sealed record BundledAssemblyGap(
-    string BlickName,
-    string BundledAssembly,
-    string MissingReference)
-{
-    /// <summary>Builds the concrete remediation sentence for this gap.</summary>
-    public string Remediation =>
-        $"Blick '{BlickName}' bundles {BundledAssembly}.dll, which references {MissingReference} — but {MissingReference} is not a framework assembly, " +
-        "not a shared-platform manifest member the Shell provides, and was not laid out with the Blick. Bundled DLLs contribute NO NuGet dependencies " +
-        "(that is what PrivateAssets=\"all\" means), so the closure walk never pulls " + MissingReference + " and the load context's private probe cannot find it. " +
-        "Either add " + MissingReference + " to the Shell's shared platform manifest (run Sync-ShellManifest) and rebuild, or stop " + BundledAssembly + " depending on it.";
-}
-
-/// <summary>
 /// Walks each candidate <c>Blick</c>'s shipped bundled-assembly closure and validates that every
 /// compile-time <see cref="AssemblyReference"/> can be supplied. Pure metadata: it reads each
 /// <c>.dll</c> as a PE image and its <c>AssemblyReferences</c>; it never executes the bundled code.

@@ -12,28 +12,6 @@ using TELTATRO.Blicks.Resolver.Loading;
 namespace TELTATRO.Blicks.Resolver.Manifest;
 
 /// <summary>
-/// One problem class this preflight reports: a <see cref="Blick">Blick</see> declares a
-/// shared-platform package whose range the Shell's manifest cannot satisfy. Together with
-/// <see cref="BundledAssemblyPreflight"/> (load graph vs. package walk) it makes up the
-/// admission diagnostics.
-/// </summary>
-/// <param name="BlickName">The Blick folder name (the diagnostic handle).</param>
-/// <param name="PackageID">The shared-platform PackageID the Blick declared.</param>
-/// <param name="RequiredRange">The NuGet range the Blick declared (verbatim).</param>
-/// <param name="ProvidedVersion">The version the Shell's manifest currently provides.</param>
-public sealed record SharedManifestMismatch(
-    string BlickName,
-    string PackageID,
-    string RequiredRange,
-    string ProvidedVersion)
-{
-    /// <summary>Builds the concrete remediation sentence for this mismatch.</summary>
-    public string Remediation =>
-        $"Blick '{BlickName}' needs {PackageID} {RequiredRange}; the Shell shares {ProvidedVersion}. " +
-        $"Rebuild '{BlickName}' against {ProvidedVersion}, or bump the Shell's platform manifest (run Sync-ShellManifest) and rebuild the Blicks.";
-}
-
-/// <summary>
 /// Walks every candidate <see cref="Blick">Blick</see>'s declared package dependencies and
 /// validates each shared-platform declaration against a <see cref="SharedPlatformManifest"/> —
 /// the narrow contract the shared platform packages own. Pure metadata: never loads, runs, or

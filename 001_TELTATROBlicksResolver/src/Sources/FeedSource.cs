@@ -127,9 +127,9 @@ public sealed class FeedSource : BlickSource, IDisposable
         // returns null when no version meets the constraint and prerelease setting; preferHighest
         // decides which matching version wins.
         var chosen = BlickVersionSelection.Select(
-            versions:        versionStrings.Select(v => v.ToNormalizedString()),
-            constraint:      versionConstraint,
-            includePrerelease: allowPrerelease,
+            availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
+            versionConstraint: versionConstraint,
+            allowPrerelease: allowPrerelease,
             preferHighest:   preferHighest);
 
         if (chosen == null) return null;
@@ -168,9 +168,9 @@ public sealed class FeedSource : BlickSource, IDisposable
         if (versionStrings.Count == 0) return null;
 
         var chosen = BlickVersionSelection.Select(
-            versions:        versionStrings.Select(v => v.ToNormalizedString()),
-            constraint:      versionConstraint,
-            includePrerelease: allowPrerelease,
+            availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
+            versionConstraint: versionConstraint,
+            allowPrerelease: allowPrerelease,
             preferHighest:   preferHighest);
 
         if (chosen == null) return null;
@@ -185,7 +185,7 @@ public sealed class FeedSource : BlickSource, IDisposable
         var nearest = NuGetFrameworkUtility.GetNearest(
             items:                depInfo.DependencyGroups,
             framework:            TargetFramework,
-            frameworkSelector:    g => g.TargetFramework);
+            selector:             g => g.TargetFramework);
 
         // No group compatible with net10.0 gives an empty list, not null. A dependency with no
         // range is written as "(, )", the range text that accepts every version.
@@ -321,10 +321,10 @@ public sealed class FeedSource : BlickSource, IDisposable
             // The path is returned whether the file was reused or freshly downloaded. packageHash
             // is the expected hash, which is null when no feed, sidecar or folder supplied one.
             return new Packages.ResolvedPackage(
-                packageID:       packageID,
-                version:         version.ToNormalizedString(),
-                nupkgPath:       nupkgPath,
-                packageHash:     expectedHash);
+                ID:              packageID,
+                Version:         version.ToNormalizedString(),
+                NupkgPath:       nupkgPath,
+                ExpectedHash:    expectedHash);
         }
         finally
         {
@@ -400,7 +400,7 @@ public sealed class FeedSource : BlickSource, IDisposable
         var nearest = NuGetFrameworkUtility.GetNearest(
             items:                archive.NuspecReader.GetDependencyGroups(),
             framework:            TargetFramework,
-            frameworkSelector:    g => g.TargetFramework);
+            selector:             g => g.TargetFramework);
 
         if (nearest == null) return Array.Empty<Packages.PackageDependency>();
 

@@ -64,9 +64,9 @@ public sealed class LocalPathSource : BlickSource
         var candidates   = this.ScanNupkgs(packageID, materializedDirectory).ToList();
         var versionStrings = candidates.Select(c => c.Version.ToNormalizedString());
         var chosen       = BlickVersionSelection.Select(
-            versions:        versionStrings,
-            constraint:      versionConstraint,
-            includePrerelease: allowPrerelease,
+            availableVersions: versionStrings,
+            versionConstraint: versionConstraint,
+            allowPrerelease: allowPrerelease,
             preferHighest:   preferHighest);
 
         if (chosen != null)
@@ -85,10 +85,10 @@ public sealed class LocalPathSource : BlickSource
             // nupkgPath carries the dll path here, which is why ReadDependencies checks the
             // extension.
             return Task.FromResult<Packages.ResolvedPackage?>(new Packages.ResolvedPackage(
-                packageID:   packageID,
-                version:     "0.0.0",
-                nupkgPath:   dll,
-                packageHash: null));
+                ID:          packageID,
+                Version:     "0.0.0",
+                NupkgPath:   dll,
+                ExpectedHash: null));
         }
 
         return Task.FromResult<Packages.ResolvedPackage?>(null);
@@ -107,7 +107,7 @@ public sealed class LocalPathSource : BlickSource
         var nearest = NuGetFrameworkUtility.GetNearest(
             items:                archive.NuspecReader.GetDependencyGroups(),
             framework:            TargetFramework,
-            frameworkSelector:    d => d.TargetFramework);
+            selector:             d => d.TargetFramework);
 
         if (nearest == null) return Array.Empty<Packages.PackageDependency>();
 
@@ -127,10 +127,10 @@ public sealed class LocalPathSource : BlickSource
         var hash    = File.Exists(sidecar) ? File.ReadAllText(sidecar).Trim() : null;
 
         return new Packages.ResolvedPackage(
-            packageID:   packageID,
-            version:     version.ToNormalizedString(),
-            nupkgPath:   nupkgPath,
-            packageHash: hash);
+            ID:          packageID,
+            Version:     version.ToNormalizedString(),
+            NupkgPath:   nupkgPath,
+            ExpectedHash: hash);
     }
 
     private IEnumerable<NupkgEntry> ScanNupkgs(string packageID, string materializedDirectory)

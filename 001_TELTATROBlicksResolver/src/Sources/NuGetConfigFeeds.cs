@@ -20,7 +20,7 @@ public static class NuGetConfigFeeds
         {
             if (source.Source.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
             {
-                logger.AddWarningToErrorLog($"[Startup] Skipping NuGet feed source '{source.Name}' ({source.Source}) — plain HTTP feeds are refused; use HTTPS or a local folder path instead.");
+                logger.AddWarningToErrorLog($"[Startup] Skipping NuGet feed source '{source.Name}' ({UrlRedaction.StripUserInfo(source.Source)}) — plain HTTP feeds are refused; use HTTPS or a local folder path instead.");
                 continue;
             }
 
