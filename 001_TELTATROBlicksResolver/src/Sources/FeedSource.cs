@@ -377,13 +377,19 @@ public sealed class FeedSource : BlickSource, IDisposable
         if (File.Exists(sidecar))
             return (await File.ReadAllTextAsync(sidecar, cancellationToken)).Trim();
 
-        // Local-folder source layout: the package sits next to the .sha512.
+        // Local-folder source layout: the package sits next to the .sha512, in a flat folder.
         if (Directory.Exists(this._origin))
         {
             // Unlike the cache path, this name keeps the id's original casing.
             var alongside = Path.Combine(this._origin, $"{packageID}.{version.ToNormalizedString()}.nupkg.sha512");
             if (File.Exists(alongside))
                 return (await File.ReadAllTextAsync(alongside, cancellationToken)).Trim();
+
+            // NuGet's own id/version layout keeps it, lower-cased, in the version's folder.
+            var nested = Path.Combine(this._origin, packageID.ToLowerInvariant(), version.ToNormalizedString().ToLowerInvariant(),
+                $"{packageID}.{version.ToNormalizedString()}.nupkg.sha512".ToLowerInvariant());
+            if (File.Exists(nested))
+                return (await File.ReadAllTextAsync(nested, cancellationToken)).Trim();
         }
 
         // No hash known. Materialize still completes and reports a null hash.

@@ -13,4 +13,5 @@ public enum BlickType
 {
     Capability,
     Domain,
+    Unknown,
 }
