@@ -128,7 +128,7 @@ public static class BlicksAdminEndpointRouteBuilderExtensions
 
                         // A non-applicable result is carried forward so the page
                         // can render it off the query string.
-                        if (preflight.Outcome != PreflightOutcome.Applicable)
+                        if (preflight.Outcome != PreflightOutcome.OK)
                         {
                             carriedPreflight =
                                 $"&blickId={Uri.EscapeDataString(blickId)}"

@@ -118,12 +118,12 @@ public sealed class PackageFolderBlickCatalogSource : IBlickCatalogSource
             .OrderByDescending(fact => fact.Version)
             .Select(fact => new BlickVersionInfo(
                 fact.Version.ToNormalizedString(),
-                Publisher: "", // a loose file doesn't record who published it
+                SHA512: "", // a folder publishes no hash
                 fact.SizeBytes,
                 fact.LastWriteTimeUtc,
-                PublisherDisplayName: "(folder — no publisher recorded)",
-                Capabilities: [],
-                DeclaredScope: "",
+                PublishedBy: "", // a loose file doesn't record who published it
+                Dependencies: [],
+                Summary: null,
                 Changes: [],
                 // A folder or full local feed has no publish-status concept
                 // — it's not a registry, there's no Candidate→Release
@@ -131,9 +131,10 @@ public sealed class PackageFolderBlickCatalogSource : IBlickCatalogSource
                 // unconditionally.
                 Lifecycle: new BlickLifecycle(
                     Status: BlickStatus.Release,
-                    StatusChangesActive: false,
+                    Superseded: false,
                     Provenance: null,
-                    LatestStatusChange: null)))
+                    Promotion: null,
+                    Yank: null)))
             .ToList();
 
         var detail = new BlickDetail(
@@ -143,7 +144,7 @@ public sealed class PackageFolderBlickCatalogSource : IBlickCatalogSource
             latest.Type,
             latest.DisplayName,
             Description: null,
-            PublishedAtUtc: versions.Min(fact => fact.LastWriteTimeUtc),
+            DateCreated: versions.Min(fact => fact.LastWriteTimeUtc),
             versionInfos,
             latest.Tags);
 

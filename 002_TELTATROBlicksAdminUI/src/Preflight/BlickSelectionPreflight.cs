@@ -129,7 +129,7 @@ internal sealed class BlickSelectionPreflight(
                 {
                     IReadOnlyList<ClosureDependencyReport> rows = closure.Dependencies;
                     var manifestConflicts = rows
-                        .Where(row => row.Disposition == ClosureDisposition.ManifestCanNotSatisfy)
+                        .Where(row => row.Disposition == ClosureDisposition.SharedMismatch)
                         .ToList();
                     if (manifestConflicts.Count > 0)
                     {
@@ -141,12 +141,12 @@ internal sealed class BlickSelectionPreflight(
                         return PreflightResult.Refused(
                             PreflightRefusalReason.DependencyMismatch,
                             detail,
-                            closure: rows,
+                            closureRows: rows,
                             directDependencyIDs: directDependencyIDs);
                     }
 
                     var undeliverable = rows
-                        .Where(row => row.Disposition == ClosureDisposition.NotDeliverable)
+                        .Where(row => row.Disposition == ClosureDisposition.Missing)
                         .ToList();
                     if (undeliverable.Count > 0)
                     {
@@ -157,12 +157,12 @@ internal sealed class BlickSelectionPreflight(
                             $"its shared-platform manifest: {idList}. These are ordinary NuGet packages — a " +
                             $"Blick source only hosts Blick packages, so only a configured NuGet feed or the " +
                             $"application itself can supply them.",
-                            closure: rows,
+                            closureRows: rows,
                             directDependencyIDs: directDependencyIDs);
                     }
 
                     var bundledRescues = rows
-                        .Where(row => row.Disposition == ClosureDisposition.SatisfiedByBundledCopy)
+                        .Where(row => row.Disposition == ClosureDisposition.BundledInside)
                         .ToList();
                     if (bundledRescues.Count > 0)
                     {

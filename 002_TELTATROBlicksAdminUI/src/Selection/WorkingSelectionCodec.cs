@@ -8,7 +8,7 @@ namespace TELTATRO.Blicks.Admin.UI.Selection;
 /// Round-trips the (identity, version) working-selection list through a single string argument —
 /// one semicolon-joined, <c>|</c>-versioned, URI-escaped set, decoded up to a cap of 100 entries.
 /// </summary>
-internal static class WorkingSelectionCodec
+public static class WorkingSelectionCodec
 {
     /// <summary>The cardinality cap on one transient selection request.</summary>
     public const int MaxEntries = 100;
