@@ -9,7 +9,9 @@ using TELTATRO.Blicks.Admin.UI.Catalog;
 using TELTATRO.Blicks.Admin.UI.Deliverability;
 using TELTATRO.Blicks.Admin.UI.Preflight;
 using TELTATRO.Blicks.Admin.UI.Registry;
+using TELTATRO.Blicks.Admin.UI.Restart;
 using TELTATRO.Blicks.Admin.UI.Selection;
+using TELTATRO.Blicks.Admin.UI.SharedPackages;
 using TELTATRO.Blicks.Resolver.Manifest;
 using TELTATRO.Blicks.Resolver.Sources;
 
@@ -160,6 +162,24 @@ public sealed class AdminUITests : IAsyncLifetime
         Assert.Contains("<form method=\"post\" action=\"/_blicks/admin/save\">", page);
     }
 
+    [Fact]
+    public async Task ReportsAFailedRestartAfterTheSharedPackagesWereApplied()
+    {
+        _registry.Publish("2.0.0", dependencies: [("Acme.Shared", "[3.0.0, )")]);
+        var accepting = new AcceptingCommands();
+        WebApplication host = await Host(Registry(), services => services
+            .AddSingleton(SharedPlatformManifest.FromVersions(new Dictionary<string, string> { ["Acme.Shared"] = "2.0.0" }))
+            .AddSingleton<IBlickSelectionCommands, RefusingCommands>()
+            .AddSingleton<ISharedPackageAcceptanceCommands>(accepting)
+            .AddSingleton<IShellRestartCommand, FailingRestart>());
+
+        string page = await Browser(host).PostAndFollow("/_blicks/admin/accept-shared-packages", ("blickId", TestPackages.SampleID), ("version", "2.0.0"));
+
+        Assert.Equal([new ResolvedSharedPackage("Acme.Shared", "3.0.0")], accepting.Accepted);
+        Assert.Contains("Applied 1 package", page);
+        Assert.Contains("The automatic rebuild/restart failed: the changes were applied but the Shell restart failed — see the server log for details.", page);
+    }
+
     /// <summary>Answers 503 to the first request and hands on every later one.</summary>
     private sealed class FailingOnceHandler() : DelegatingHandler(new HttpClientHandler())
     {
@@ -174,6 +194,23 @@ public sealed class AdminUITests : IAsyncLifetime
     {
         public Task<BlickSelectionSaveResult> Save(IReadOnlyList<DesiredBlickSelectionEntry> desired, SaveContext context, CancellationToken cancellationToken = default) =>
             Task.FromResult(new BlickSelectionSaveResult(false, "read-only"));
+    }
+
+    private sealed class AcceptingCommands : ISharedPackageAcceptanceCommands
+    {
+        public IReadOnlyList<ResolvedSharedPackage> Accepted { get; private set; } = [];
+
+        public Task<SharedPackageAcceptanceResult> Accept(IReadOnlyList<ResolvedSharedPackage> packages, CancellationToken cancellationToken = default)
+        {
+            Accepted = packages;
+            return Task.FromResult(new SharedPackageAcceptanceResult(true, null, null, null));
+        }
+    }
+
+    private sealed class FailingRestart : IShellRestartCommand
+    {
+        public Task<ShellRestartResult> Restart(CancellationToken cancellationToken = default) =>
+            Task.FromResult(new ShellRestartResult(false, "restart script exited with 1"));
     }
 
     public async Task DisposeAsync()

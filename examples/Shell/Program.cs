@@ -1,0 +1,4 @@
+using TELTATRO.Blicks.Shell;
+
+WebApplication app = await ShellHost.Build(args);
+app.Run();
