@@ -129,8 +129,8 @@ public sealed class FeedSource : BlickSource, IDisposable
         var chosen = BlickVersionSelection.Select(
             availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
             versionConstraint: versionConstraint,
-            allowPrerelease: allowPrerelease,
-            preferHighest:   preferHighest);
+            allowPrerelease:   allowPrerelease,
+            preferHighest:     preferHighest);
 
         if (chosen == null) return null;
 
@@ -170,8 +170,8 @@ public sealed class FeedSource : BlickSource, IDisposable
         var chosen = BlickVersionSelection.Select(
             availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
             versionConstraint: versionConstraint,
-            allowPrerelease: allowPrerelease,
-            preferHighest:   preferHighest);
+            allowPrerelease:   allowPrerelease,
+            preferHighest:     preferHighest);
 
         if (chosen == null) return null;
 
@@ -318,7 +318,7 @@ public sealed class FeedSource : BlickSource, IDisposable
                 }
             }
 
-            // The path is returned whether the file was reused or freshly downloaded. packageHash
+            // The path is returned whether the file was reused or freshly downloaded. ExpectedHash
             // is the expected hash, which is null when no feed, sidecar or folder supplied one.
             return new Packages.ResolvedPackage(
                 ID:              packageID,

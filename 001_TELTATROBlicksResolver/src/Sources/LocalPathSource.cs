@@ -66,8 +66,8 @@ public sealed class LocalPathSource : BlickSource
         var chosen       = BlickVersionSelection.Select(
             availableVersions: versionStrings,
             versionConstraint: versionConstraint,
-            allowPrerelease: allowPrerelease,
-            preferHighest:   preferHighest);
+            allowPrerelease:   allowPrerelease,
+            preferHighest:     preferHighest);
 
         if (chosen != null)
         {
@@ -82,7 +82,7 @@ public sealed class LocalPathSource : BlickSource
         var dll = Path.Combine(materializedDirectory, $"{packageID}.dll");
         if (File.Exists(dll))
         {
-            // nupkgPath carries the dll path here, which is why ReadDependencies checks the
+            // NupkgPath carries the dll path here, which is why ReadDependencies checks the
             // extension.
             return Task.FromResult<Packages.ResolvedPackage?>(new Packages.ResolvedPackage(
                 ID:          packageID,
