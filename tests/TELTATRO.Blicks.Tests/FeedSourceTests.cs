@@ -112,6 +112,26 @@ public sealed class FeedSourceTests : IDisposable
     }
 
     [Fact]
+    public async Task RequiresAFeedsContentHashOnlyWhileTheOptionsDo()
+    {
+        string feed = _packages.Folder("unhashed");
+        TestPackages.PackSample(feed);
+        using var source = new FeedSource(feed, logger: _logger);
+        var options = new ResolverOptions
+        {
+            Sources = [source],
+            CacheDirectory = Path.Combine(_packages.Root, "cache"),
+            LayoutDirectory = Path.Combine(_packages.Root, "layout"),
+        };
+        SelectedVersions selection = SelectedVersions.Of((TestPackages.SampleID, "1.0.0"));
+
+        await Assert.ThrowsAsync<BlickHashMismatchException>(() => new BlickResolver().ResolveAndLoad(selection, options));
+        LoadedBlickSet set = await new BlickResolver().ResolveAndLoad(selection, options with { RequireContentHash = false });
+
+        Assert.Single(set.Loaded);
+    }
+
+    [Fact]
     public void LoadsEnabledNuGetConfigSourcesWithTheirCredentialsAndSkipsPlainHttp()
     {
         string root = _packages.Folder("config");
