@@ -42,10 +42,6 @@ internal sealed class TestPackages : IDisposable
         {
             builder.Files.Add(new PhysicalPackageFile { SourcePath = source, TargetPath = "lib/net10.0/" + fileName });
         }
-        if (libFiles.Length == 0)
-        {
-            builder.Files.Add(new PhysicalPackageFile { SourcePath = BuiltAssembly("TELTATRO.Common"), TargetPath = "content/readme.bin" });
-        }
 
         string path = Path.Combine(folder, $"{id}.{version}.nupkg");
         using (FileStream stream = File.Create(path))
