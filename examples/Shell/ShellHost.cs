@@ -79,6 +79,11 @@ public static class ShellHost
         builder.Services.AddSingleton<IBlickSelectionCommands>(new AppSettingsSelectionCommands(settingsFile, configuration));
         builder.Services.AddSingleton<ISharedPackageAcceptanceCommands>(new AppSettingsSharedPackageCommands(settingsFile));
         builder.Services.AddSingleton<IShellRestartCommand, StopAppRestartCommand>();
+        // The page lists the stored selection as running; a pinned Blick that this start skipped
+        // is named here, so the page does not pass it off as loaded.
+        builder.Services.AddSingleton(loaded.Unresolved.Count == 0
+            ? DiscardedSelectionNotice.None
+            : DiscardedSelectionNotice.For($"This start skipped {loaded.Unresolved.Count} pinned Blick(s), which did not load: {string.Join("; ", loaded.Unresolved)}."));
         builder.Services.AddBlicksAdmin(configuration);
         builder.Services.AddRazorComponents();
         // This local example admits every request to the admin page; a real Shell puts its own

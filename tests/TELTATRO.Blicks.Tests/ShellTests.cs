@@ -77,6 +77,18 @@ public sealed class ShellTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task NamesAPinnedBlickThatWasSkippedAtStartWithoutASafetyBanner()
+    {
+        (_, AdminBrowser browser) = await Start($"--Blicks:Selection:{Sample}=2.0.0");
+
+        string page = await browser.Page();
+
+        Assert.Contains($"<p class=\"notice\" role=\"alert\">This start skipped 1 pinned Blick(s), which did not load: {Sample} (2.0.0): ", page);
+        Assert.Contains("Acme.Shared", page);
+        Assert.DoesNotContain("safety check", page);
+    }
+
+    [Fact]
     public async Task AssignsADeliverableReleaseToTheWorkingSelection()
     {
         (_, AdminBrowser browser) = await Start();
