@@ -62,6 +62,7 @@ public sealed class PreflightAndSelectionTests : IDisposable
         [
             ("A", [new("Zed.Shared", "[1.0.0, )"), new("Acme.Shared", "1.0.0"), new("Acme.Library", "[5.0.0, )")]),
             ("B", [new("Acme.Shared", "[2.1.0, 3.0.0)"), new("Zed.Shared", "(, 2.0.0]")]),
+            ("C", [new("Zed.Shared", "[1.0.0, 2.0.0)")]),
         ];
 
         SyncShellManifestResult result = SyncShellManifest.Generate(blicks, id => id.EndsWith(".Shared"));

@@ -31,6 +31,7 @@ public static class SyncShellManifest
 	{
 		var floors = new Dictionary<string, NuGetVersion>(StringComparer.OrdinalIgnoreCase);
 		var byPackage = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+		var differingFloors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
 		foreach (var (blickName, dependencies) in blicks)
 		{
@@ -60,6 +61,12 @@ public static class SyncShellManifest
 
 				names.Add($"{blickName} ≥ {floor}");
 
+				// A floor unlike one already recorded for the package means the floors differ.
+				if (floors.TryGetValue(dependency.ID, out var recorded) && floor != recorded)
+				{
+					differingFloors.Add(dependency.ID);
+				}
+
 				// The higher floor wins: "[1.2, )" and "[1.5, )" record 1.5.
 				if (!floors.TryGetValue(dependency.ID, out var existing) || floor > existing)
 				{
@@ -88,9 +95,8 @@ public static class SyncShellManifest
 			// Distinct folds identical "name ≥ floor" strings, so a Blick declaring the same floor
 			// twice is not counted as a conflict.
 			var requirers = byPackage[packageID].Distinct().ToList();
-			// More than one distinct requirer is reported even when every floor is the same, as
-			// with "A ≥ 1.0" and "B ≥ 1.0".
-			if (requirers.Count > 1)
+			// Only differing floors are reported; "A ≥ 1.0" and "B ≥ 1.0" agree.
+			if (differingFloors.Contains(packageID))
 			{
 				conflicts.Add(
 					$"{packageID}: " +

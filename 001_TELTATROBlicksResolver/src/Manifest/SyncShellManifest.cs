@@ -52,6 +52,7 @@ public static class SyncShellManifest
         // whichever spelling arrived first.
         var recommended = new Dictionary<string, NuGetVersion>(StringComparer.OrdinalIgnoreCase);
         var requirements = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+        var differingFloors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var (blickName, deps) in blicks)
         {
@@ -79,6 +80,12 @@ public static class SyncShellManifest
                 // Each reason records the Blick name beside its floor, for example A ≥ 1.0.0.
                 reasons.Add($"{blickName} ≥ {floor}");
 
+                // A floor unlike one already recorded for the id means the Blicks' floors differ.
+                if (recommended.TryGetValue(dependency.ID, out var recorded) && floor != recorded)
+                {
+                    differingFloors.Add(dependency.ID);
+                }
+
                 // NuGetVersion comparison picks the winner: floors of 1.0.0 from A and 2.1.0 from
                 // B leave 2.1.0.
                 if (!recommended.TryGetValue(dependency.ID, out var current) || floor > current)
@@ -105,9 +112,9 @@ public static class SyncShellManifest
             packages.Add(new ResolvedSharedPackage(id, recommended[id].ToString()));
 
             // Identical reason strings collapse, so a Blick that lists the same dependency twice
-            // at one floor counts once; more than one distinct entry produces a conflict line.
+            // at one floor is named once; only differing floors produce a conflict line.
             var distinctReasons = requirements[id].Distinct().ToList();
-            if (distinctReasons.Count > 1)
+            if (differingFloors.Contains(id))
             {
                 conflicts.Add($"{id}: {string.Join(", ", distinctReasons)} → using {recommended[id]} (highest); rebuild the lower Blicks against it.");
             }
