@@ -151,6 +151,19 @@ public sealed class AdminUITests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PreflightStillChecksTheManifestWhenTheDeliverabilityProbeEndsCancelled()
+    {
+        _registry.Publish("2.0.0", dependencies: [("Acme.Shared", "[3.0.0, )")]);
+        WebApplication host = await Host(Registry(), services => services
+            .AddSingleton(SharedPlatformManifest.FromVersions(new Dictionary<string, string> { ["Acme.Shared"] = "2.0.0" }))
+            .AddSingleton<IBlickDeliverabilityProbe, TimingOutProbe>());
+
+        PreflightResult result = await host.Services.GetRequiredService<IBlickSelectionPreflight>().Evaluate(TestPackages.SampleID, "2.0.0");
+
+        Assert.Equal(PreflightRefusalReason.DependencyMismatch, result.Reason);
+    }
+
+    [Fact]
     public async Task WarnsOnThePageWhenCommandsAreRegisteredWithoutADeliverabilityProbe()
     {
         WebApplication host = await Host(Registry(), services => services.AddSingleton<IBlickSelectionCommands, RefusingCommands>());
@@ -187,6 +200,13 @@ public sealed class AdminUITests : IAsyncLifetime
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
             ++Calls == 1 ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)) : base.SendAsync(request, cancellationToken);
+    }
+
+    /// <summary>A deliverability probe whose own HTTP call times out, which ends it cancelled.</summary>
+    private sealed class TimingOutProbe : IBlickDeliverabilityProbe
+    {
+        public Task<DeliverabilityAnswer> CanDeliver(string packageID, string versionOrRange, CancellationToken cancellationToken = default) =>
+            Task.FromCanceled<DeliverabilityAnswer>(new CancellationToken(true));
     }
 
     /// <summary>A host's selection commands that never store anything.</summary>

@@ -286,7 +286,7 @@ internal sealed class BlickSelectionPreflight(
         timeoutSource.CancelAfter(DeliverabilityProbeTimeout);
         Task<DeliverabilityAnswer> probeTask = ProbeSafely(packageID, versionOrRange, timeoutSource.Token);
         Task completed = await Task.WhenAny(probeTask, Task.Delay(DeliverabilityProbeTimeout, cancellationToken));
-        if (ReferenceEquals(completed, probeTask))
+        if (ReferenceEquals(completed, probeTask) && !probeTask.IsCanceled)
         {
             timeoutSource.Dispose();
             return await probeTask;
@@ -294,8 +294,9 @@ internal sealed class BlickSelectionPreflight(
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        // Still running: keep its own linked timeout source alive until the task itself finishes,
-        // then dispose it there instead of here.
+        // Still running, or ended cancelled without the caller asking: keep its own linked
+        // timeout source alive until the task itself finishes, then dispose it there instead of
+        // here.
         _ = probeTask.ContinueWith(
             _ => timeoutSource.Dispose(),
             TaskScheduler.Default);
@@ -358,7 +359,7 @@ internal sealed class BlickSelectionPreflight(
         timeoutSource.CancelAfter(_closureCheckTimeout);
         Task<ClosureReport?> dryRunTask = DryRunClosureSafely(blickID, candidateVersion, resolverOptions, timeoutSource.Token);
         Task completed = await Task.WhenAny(dryRunTask, Task.Delay(_closureCheckTimeout, cancellationToken));
-        if (ReferenceEquals(completed, dryRunTask))
+        if (ReferenceEquals(completed, dryRunTask) && !dryRunTask.IsCanceled)
         {
             timeoutSource.Dispose();
             return await dryRunTask;
@@ -366,9 +367,9 @@ internal sealed class BlickSelectionPreflight(
 
         cancellationToken.ThrowIfCancellationRequested();
 
-        // Still running: keep its own linked timeout source alive until the task itself
-        // finishes (successfully or not — the now-ignored task result is never observed), then
-        // dispose it there instead of here.
+        // Still running, or ended cancelled without the caller asking: keep its own linked
+        // timeout source alive until the task itself finishes (successfully or not — the
+        // now-ignored task result is never observed), then dispose it there instead of here.
         _ = dryRunTask.ContinueWith(
             _ => timeoutSource.Dispose(),
             TaskScheduler.Default);
