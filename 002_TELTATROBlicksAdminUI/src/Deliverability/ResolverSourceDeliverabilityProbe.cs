@@ -30,7 +30,7 @@ public sealed class ResolverSourceDeliverabilityProbe : IBlickDeliverabilityProb
             //Found or not are both definitive answers
             return exists ? DeliverabilityAnswer.Yes(_sourceKind, _sourceLocation) : DeliverabilityAnswer.No(_sourceKind, sourceLocation: _sourceLocation);
         }
-        catch(Exception ex)
+        catch(Exception ex) when(ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             //The source couldn't be reached → indeterminate (a warning, not a confirmed refusal)
             _logger.AddWarningToErrorLog($"[Deliverability] Probe for {packageID}@{versionOrRange} against {_sourceKind} failed ({ex.Message}) — showing indeterminate.", LogMetaData.None);
