@@ -202,7 +202,7 @@ public sealed class AdminUITests : IAsyncLifetime
             ++Calls == 1 ? Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)) : base.SendAsync(request, cancellationToken);
     }
 
-    /// <summary>A deliverability probe whose own HTTP call times out, which ends it cancelled.</summary>
+    /// <summary>A deliverability probe that ends cancelled on its own, as one whose HttpClient times out does.</summary>
     private sealed class TimingOutProbe : IBlickDeliverabilityProbe
     {
         public Task<DeliverabilityAnswer> CanDeliver(string packageID, string versionOrRange, CancellationToken cancellationToken = default) =>
