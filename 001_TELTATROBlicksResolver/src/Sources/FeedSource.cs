@@ -18,7 +18,6 @@ using NuGet.Packaging.Core;
 using NuGet.Protocol;
 using NuGet.Protocol.Core.Types;
 using NuGet.Frameworks;
-using NuGetVersioning = NuGet.Versioning.NuGetVersion;
 using NuGet.Versioning;
 
 namespace TELTATRO.Blicks.Resolver.Sources;
@@ -216,7 +215,7 @@ public sealed class FeedSource : BlickSource, IDisposable
     /// <summary>Download the package's nupkg into the user cache and return its on-disk path + hash.</summary>
     internal async Task<Packages.ResolvedPackage?> Materialize(
         string            packageID,
-        NuGetVersioning   version,
+        NuGetVersion      version,
         FindPackageByIdResource finder,
         SourceCacheContext  cache,
         string            cacheDirectory,
@@ -358,7 +357,7 @@ public sealed class FeedSource : BlickSource, IDisposable
     /// </summary>
     private async Task<string?> ReadFeedHash(
         string            packageID,
-        NuGetVersioning   version,
+        NuGetVersion      version,
         string            nupkgPath,
         SourceCacheContext cache,
         CancellationToken cancellationToken)

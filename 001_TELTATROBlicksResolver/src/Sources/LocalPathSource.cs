@@ -11,7 +11,6 @@ using TELTATRO.Blicks.Resolver.Selection;
 using NuGet.Packaging;
 using NuGet.Packaging.Core;
 using NuGet.Frameworks;
-using NuGetVersioning = NuGet.Versioning.NuGetVersion;
 using NuGet.Versioning;
 
 namespace TELTATRO.Blicks.Resolver.Sources;
@@ -119,7 +118,7 @@ public sealed class LocalPathSource : BlickSource
 
     private Packages.ResolvedPackage ToResolved(
         string            packageID,
-        NuGetVersioning   version,
+        NuGetVersion      version,
         string            nupkgPath)
     {
         var sidecar = nupkgPath + ".sha512";
@@ -145,5 +144,5 @@ public sealed class LocalPathSource : BlickSource
         }
     }
 
-    private sealed record NupkgEntry(NuGetVersioning Version, string Path);
+    private sealed record NupkgEntry(NuGetVersion Version, string Path);
 }
