@@ -12,7 +12,7 @@ using TELTATRO.Blicks.Resolver.Loading;
 namespace TELTATRO.Blicks.Resolver.Manifest;
 
 /// <summary>
-/// Walks every candidate <see cref="Blick">Blick</see>'s declared package dependencies and
+/// Walks every candidate Blick's declared package dependencies and
 /// validates each shared-platform declaration against a <see cref="SharedPlatformManifest"/> —
 /// the narrow contract the shared platform packages own. Pure metadata: never loads, runs, or
 /// drops files.

@@ -48,7 +48,7 @@ public static class BlickVersionSelection
     // Entries that do not parse as a NuGet version are dropped silently; if none parse, nothing
     // can be selected.
     var candidates = availableVersions
-      .Select(text => (NuGetVersion?)(NuGetVersion.TryParse(text, out var parsed) ? parsed : null))
+      .Select(text => NuGetVersion.TryParse(text, out var parsed) ? parsed : null)
       .Where(version => version is not null)
       .Select(version => version!)
       .ToList();
@@ -66,7 +66,7 @@ public static class BlickVersionSelection
 
     // A floating constraint such as 1.* always takes the range's best match, so preferHighest
     // applies only to fixed ranges.
-    var wantsHighest = versionConstraint.Contains('*');
+    var isFloating = versionConstraint.Contains('*');
 
     // A constraint that itself names a prerelease, for example [1.0.0-beta, 2.0.0), opts in to
     // prerelease candidates even when allowPrerelease is false.
@@ -83,7 +83,7 @@ public static class BlickVersionSelection
 
     if (matching.Count == 0) return null;
 
-    if (wantsHighest)
+    if (isFloating)
     {
       return range.FindBestMatch(matching);
     }

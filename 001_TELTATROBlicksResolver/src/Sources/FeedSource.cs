@@ -116,17 +116,17 @@ public sealed class FeedSource : BlickSource, IDisposable
 
         // A package the feed does not know yields an empty list, and the method then returns null
         // rather than throwing.
-        var versionStrings = (await finder.GetAllVersionsAsync(
+        var versions = (await finder.GetAllVersionsAsync(
             packageID, cache, NullLogger.Instance, cancellationToken))
             .ToList();
 
-        if (versionStrings.Count == 0) return null;
+        if (versions.Count == 0) return null;
 
         // Versions are passed as normalized strings, such as "1.2" becoming "1.2.0". Select
         // returns null when no version meets the constraint and prerelease setting; preferHighest
         // decides which matching version wins.
         var chosen = BlickVersionSelection.Select(
-            availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
+            availableVersions: versions.Select(v => v.ToNormalizedString()),
             versionConstraint: versionConstraint,
             allowPrerelease:   allowPrerelease,
             preferHighest:     preferHighest);
@@ -160,14 +160,14 @@ public sealed class FeedSource : BlickSource, IDisposable
 
         var finder = await this._repository.GetResourceAsync<FindPackageByIdResource>(cancellationToken);
 
-        var versionStrings = (await finder.GetAllVersionsAsync(
+        var versions = (await finder.GetAllVersionsAsync(
             packageID, cache, NullLogger.Instance, cancellationToken))
             .ToList();
 
-        if (versionStrings.Count == 0) return null;
+        if (versions.Count == 0) return null;
 
         var chosen = BlickVersionSelection.Select(
-            availableVersions: versionStrings.Select(v => v.ToNormalizedString()),
+            availableVersions: versions.Select(v => v.ToNormalizedString()),
             versionConstraint: versionConstraint,
             allowPrerelease:   allowPrerelease,
             preferHighest:     preferHighest);
