@@ -644,9 +644,9 @@ public sealed class BlickResolver
         // "genuinely nothing matches".
         if (transportErrors.Count > 0 && !anyQueriedNotFound)
         {
-            Exception last = transportErrors.Count == 1 ? transportErrors[0] : new AggregateException(transportErrors);
+            Exception innerException = transportErrors.Count == 1 ? transportErrors[0] : new AggregateException(transportErrors);
             string origins = string.Join(", ", sources.Select(source => source.Origin));
-            throw new BlickResolutionException($"All source(s) [{origins}] were unreachable for '{packageID}'.", last);
+            throw new BlickResolutionException($"All source(s) [{origins}] were unreachable for '{packageID}'.", innerException);
         }
 
         return (null, null);
@@ -887,8 +887,6 @@ public sealed class BlickResolver
         IReadOnlySet<string> privateOverrides,
         CancellationToken cancellationToken)
     {
-        string contractAssemblyName = BlickClosureExclusions.ContractAssemblyName;
-
         var constraints = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         var walked = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { rootID };
         // Queues edge lists rather than packages, because the metadata-only lookup returns the
@@ -901,7 +899,7 @@ public sealed class BlickResolver
             IReadOnlyList<PackageDependency> dependencies = pending.Dequeue();
             foreach (PackageDependency dependency in dependencies)
             {
-                if (string.Equals(dependency.ID, contractAssemblyName, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(dependency.ID, BlickClosureExclusions.ContractAssemblyName, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -1082,9 +1080,9 @@ public sealed class BlickResolver
 
         if (transportErrors.Count > 0 && !anyQueriedNotFound)
         {
-            Exception last = transportErrors.Count == 1 ? transportErrors[0] : new AggregateException(transportErrors);
+            Exception innerException = transportErrors.Count == 1 ? transportErrors[0] : new AggregateException(transportErrors);
             string origins = string.Join(", ", sources.Select(source => source.Origin));
-            throw new BlickResolutionException($"All source(s) [{origins}] were unreachable for '{packageID}'.", last);
+            throw new BlickResolutionException($"All source(s) [{origins}] were unreachable for '{packageID}'.", innerException);
         }
 
         return (null, null);

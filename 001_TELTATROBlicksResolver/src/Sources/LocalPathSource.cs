@@ -58,9 +58,8 @@ public sealed class LocalPathSource : BlickSource
         if (!Contracts.Registry.Classification.BlickIdentity.IsValidBlickID(packageID))
             return Task.FromResult<Packages.ResolvedPackage?>(null);
 
-        var materializedDirectory = this._directory;
         // Materialized into a list so the chosen version can be looked up again after selection.
-        var candidates   = this.ScanNupkgs(packageID, materializedDirectory).ToList();
+        var candidates   = this.ScanNupkgs(packageID, this._directory).ToList();
         var versionStrings = candidates.Select(c => c.Version.ToNormalizedString());
         var chosen       = BlickVersionSelection.Select(
             availableVersions: versionStrings,
@@ -78,7 +77,7 @@ public sealed class LocalPathSource : BlickSource
         }
 
         // Tried even when nupkgs exist but none meets the constraint.
-        var dll = Path.Combine(materializedDirectory, $"{packageID}.dll");
+        var dll = Path.Combine(this._directory, $"{packageID}.dll");
         if (File.Exists(dll))
         {
             // NupkgPath carries the dll path here, which is why ReadDependencies checks the
