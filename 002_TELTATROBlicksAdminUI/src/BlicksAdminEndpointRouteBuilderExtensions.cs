@@ -58,8 +58,7 @@ public static class BlicksAdminEndpointRouteBuilderExtensions
             .RequireAuthorization("BlicksAdmin");
 
         // The write path is wired only when the selection commands are registered.
-        var selectionCommands = endpoints.ServiceProvider.GetService<IBlickSelectionCommands>();
-        if (selectionCommands is not null)
+        if (endpoints.ServiceProvider.GetService<IBlickSelectionCommands>() is not null)
         {
             MapWriteEndpoints(endpoints);
         }
@@ -116,11 +115,11 @@ public static class BlicksAdminEndpointRouteBuilderExtensions
                         }
 
                         // Preflight happens here, server-side - never client-side, never in the page.
-                        var syncHas = await registryClient.Blick(blickId, httpContext.RequestAborted);
+                        var lookup = await registryClient.Blick(blickId, httpContext.RequestAborted);
                         var preflight = await BlickSelectionEvaluator.Evaluate(
                             blickId,
                             version,
-                            syncHas,
+                            lookup,
                             preflightChecker,
                             options.Value.AllowCandidateSelections,
                             true,
@@ -228,11 +227,11 @@ public static class BlicksAdminEndpointRouteBuilderExtensions
                     var unverifiableIds = new List<string>();
                     foreach (var entry in toPreflight)
                     {
-                        var syncHas = await registryClient.Blick(entry.BlickID, cancellationToken);
+                        var lookup = await registryClient.Blick(entry.BlickID, cancellationToken);
                         var preflight = await BlickSelectionEvaluator.Evaluate(
                             entry.BlickID,
                             entry.Version,
-                            syncHas,
+                            lookup,
                             preflightChecker,
                             options.Value.AllowCandidateSelections,
                             true,
@@ -323,11 +322,11 @@ public static class BlicksAdminEndpointRouteBuilderExtensions
                     // authoritative DependencyMismatch (with its shared-package mismatch data)
                     // is recomputed rather than trusted from the form. Nothing is written
                     // unless the re-check reproduces exactly that reason.
-                    var syncHas = await registryClient.Blick(blickId, cancellationToken);
+                    var lookup = await registryClient.Blick(blickId, cancellationToken);
                     var preflight = await BlickSelectionEvaluator.Evaluate(
                         blickId,
                         version,
-                        syncHas,
+                        lookup,
                         preflightChecker,
                         options.Value.AllowCandidateSelections,
                         true,

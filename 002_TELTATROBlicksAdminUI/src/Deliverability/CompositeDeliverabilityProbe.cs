@@ -26,8 +26,8 @@ public sealed class CompositeDeliverabilityProbe : IBlickDeliverabilityProbe
         //Nothing found anywhere; report "indeterminate" if at least one source couldn't be reached, so a transient network error isn't taken as a confirmed refusal
         var sourcesSummary = string.Join("; ", answers.Select(answer => answer.SourceKind + (string.IsNullOrWhiteSpace(answer.SourceLocation) ? "" : " (" + answer.SourceLocation + ")")));
         var kindsSummary = string.Join(", ", answers.Select(answer => answer.SourceKind).Distinct());
-        var choices = answers.Count == 1 ? answers[0].SourceLocation : null;
+        var sourceLocation = answers.Count == 1 ? answers[0].SourceLocation : null;
 
-        return answers.Any(answer => answer.Status == DeliverabilityStatus.Indeterminate) ? DeliverabilityAnswer.Unknown(kindsSummary, $"Not confirmed deliverable from any of: {sourcesSummary}. At least one source could not be reached, so this is not a confirmed refusal.", choices) : DeliverabilityAnswer.No(kindsSummary, $"Not deliverable from any of: {sourcesSummary}.", choices);
+        return answers.Any(answer => answer.Status == DeliverabilityStatus.Indeterminate) ? DeliverabilityAnswer.Unknown(kindsSummary, $"Not confirmed deliverable from any of: {sourcesSummary}. At least one source could not be reached, so this is not a confirmed refusal.", sourceLocation) : DeliverabilityAnswer.No(kindsSummary, $"Not deliverable from any of: {sourcesSummary}.", sourceLocation);
     }
 }

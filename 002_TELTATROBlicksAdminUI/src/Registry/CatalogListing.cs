@@ -3,7 +3,7 @@ namespace TELTATRO.Blicks.Admin.UI.Registry;
 using TELTATRO.Blicks.Contracts.Registry.Catalog;
 
 /// <summary>
-/// The catalogue-listing outcome of <see cref="IBlickRegistryClient.ListBlicks"/>. It tells a
+/// The catalogue-listing outcome of <see cref="IBlickRegistryReadClient.AllBlicks"/>. It tells a
 /// reachable registry apart from an unreachable one, so that an unreachable registry marks its
 /// listing as unverifiable instead of failing the page. Listing the catalogue is the one registry
 /// call made by the always-up host app, not by a Blick's boot. An unreachable catalogue therefore
