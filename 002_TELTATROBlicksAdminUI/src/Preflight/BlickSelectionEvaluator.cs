@@ -47,11 +47,7 @@ internal static class BlickSelectionEvaluator
         {
             return PreflightResult.Refused(
                 PreflightRefusalReason.TargetIsScratchCandidate,
-                $"{candidateVersion} is a Scratch Candidate (a prerelease build) and is never a valid selection target.",
-                null,
-                null,
-                null,
-                null);
+                $"{candidateVersion} is a Scratch Candidate (a prerelease build) and is never a valid selection target.");
         }
 
         // A malformed candidate version can never be a valid selection, whatever this app's
@@ -60,11 +56,7 @@ internal static class BlickSelectionEvaluator
         {
             return PreflightResult.Refused(
                 PreflightRefusalReason.TargetVersionMalformed,
-                $"'{candidateVersion}' is not a recognizable version string.",
-                null,
-                null,
-                null,
-                null);
+                $"'{candidateVersion}' is not a recognizable version string.");
         }
 
         var candidateStatus = lookup.Status == BlickLookupStatus.Found
@@ -80,11 +72,7 @@ internal static class BlickSelectionEvaluator
             return PreflightResult.Refused(
                 PreflightRefusalReason.TargetIsYanked,
                 $"{candidateVersion} has been Yanked. An existing selection would keep silently " +
-                "loading it (fail-open); selecting it now would pin to a withdrawn version.",
-                null,
-                null,
-                null,
-                null);
+                "loading it (fail-open); selecting it now would pin to a withdrawn version.");
         }
 
         if (candidateStatus == BlickStatus.Candidate && !allowCandidateSelections)
@@ -92,11 +80,7 @@ internal static class BlickSelectionEvaluator
             return PreflightResult.Refused(
                 PreflightRefusalReason.CandidateNotAllowedByPolicy,
                 $"{candidateVersion} is a Candidate, and this app's selection policy does not " +
-                "allow Candidate selections.",
-                null,
-                null,
-                null,
-                null);
+                "allow Candidate selections.");
         }
 
         return await preflightChecker.Evaluate(

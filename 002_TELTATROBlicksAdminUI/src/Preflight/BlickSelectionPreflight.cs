@@ -38,7 +38,7 @@ internal sealed class BlickSelectionPreflight(
     private static readonly TimeSpan DeliverabilityProbeTimeout = TimeSpan.FromSeconds(5);
 
     private readonly BlickSelectionPreflightSettings _settings =
-        settings ?? new(null, null, null, null, null, false, false, true, null);
+        settings ?? new();
     private readonly IReadOnlyList<BlickSource> _dependencyOnlySources = settings?.DependencyOnlySources ?? [];
     private readonly TimeSpan _closureCheckTimeout = settings?.ClosureCheckTimeout ?? TimeSpan.FromSeconds(30);
     private BlickServerSource? _source;

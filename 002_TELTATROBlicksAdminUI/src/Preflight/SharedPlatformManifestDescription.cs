@@ -9,5 +9,5 @@ public sealed class SharedPlatformManifestDescription(string? description)
     public string? Description { get; } = description;
 
     /// <summary>The instance that states no description.</summary>
-    public static readonly SharedPlatformManifestDescription NotStated = new((string?)null);
+    public static readonly SharedPlatformManifestDescription NotStated = new(null);
 }

@@ -11,7 +11,7 @@ public sealed class SelectionStorageDescription(string description)
     /// <summary>
     /// The state a save begins in before anything is known: nothing reported.
     /// </summary>
-    public static readonly SelectionStorageDescription NotStated = new((string)null);
+    public static readonly SelectionStorageDescription NotStated = new(null);
 
     /// <summary>
     /// What the filebus held for the last save, as the filebus wrote it. Null whenever the
