@@ -5,6 +5,7 @@ using TELTATRO.Blicks.Admin.UI.Preflight;
 using TELTATRO.Blicks.Admin.UI.Registry;
 using TELTATRO.Blicks.Admin.UI.Safety;
 using TELTATRO.Blicks.Admin.UI.Selection;
+using TELTATRO.Blicks.Contracts.Registry.Protocol;
 using TELTATRO.Blicks.Resolver;
 using TELTATRO.Blicks.Resolver.Manifest;
 using TELTATRO.Blicks.Resolver.Sources;
@@ -33,7 +34,7 @@ public static class BlicksAdminServiceCollectionExtensions
         this IServiceCollection services,
         IConfiguration configuration)
     {
-        services.Configure<BlicksAdminOptions>(configuration.GetSection("BlicksAdmin"));
+        services.Configure<BlicksAdminOptions>(configuration.GetSection(BlicksAdminOptions.SectionName));
 
         services.AddHttpClient<IBlickRegistryReadClient, BlickRegistryReadClient>((serviceProvider, client) =>
         {
@@ -45,7 +46,7 @@ public static class BlicksAdminServiceCollectionExtensions
 
             if (!string.IsNullOrWhiteSpace(options.RegistryAPIKey))
             {
-                client.DefaultRequestHeaders.Add("X-Blick-Key", options.RegistryAPIKey);
+                client.DefaultRequestHeaders.Add(BlickServerHeaders.APIKey, options.RegistryAPIKey);
             }
 
             client.Timeout = TimeSpan.FromSeconds(3);
@@ -72,7 +73,7 @@ public static class BlicksAdminServiceCollectionExtensions
 
         services.AddSingleton<IBlickSelectionPreflight>(serviceProvider =>
         {
-            var blickResolverService = serviceProvider.GetService<HostResolverPolicy>();
+            var hostResolverPolicy = serviceProvider.GetService<HostResolverPolicy>();
 
             return new BlickSelectionPreflight(
                 serviceProvider.GetRequiredService<IOptions<BlicksAdminOptions>>(),
@@ -80,14 +81,13 @@ public static class BlicksAdminServiceCollectionExtensions
                 serviceProvider.GetRequiredService<IErrorLogger>(),
                 new BlickSelectionPreflightSettings(
                     serviceProvider.GetService<IHostEnvironment>(),
-                    (HttpClient?)null,
+                    null,
                     serviceProvider.GetService<IBlickDeliverabilityProbe>(),
-                    (string?)null,
+                    null,
                     serviceProvider.GetService<DependencyOnlyFeedSources>()?.Sources,
-                    blickResolverService?.AllowPrerelease ?? false,
-                    blickResolverService?.AllowCandidates ?? false,
-                    blickResolverService?.RequireContentHash ?? true,
-                    (TimeSpan?)null));
+                    hostResolverPolicy?.AllowPrerelease ?? false,
+                    hostResolverPolicy?.AllowCandidates ?? false,
+                    hostResolverPolicy?.RequireContentHash ?? true));
         });
 
         services.AddSingleton(serviceProvider => BuildWriteSurfaceSafetyNotice(serviceProvider, hostChecksForDiscardedSelections));

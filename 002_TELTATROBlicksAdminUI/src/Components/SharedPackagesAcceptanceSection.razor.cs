@@ -101,7 +101,7 @@ public class SharedPackagesAcceptanceSection : ComponentBase
         {
             builder.OpenElement(35, "form");
             builder.AddAttribute(36, "method", "post");
-            builder.AddAttribute(37, "action", "/_blicks/admin/accept-shared-packages");
+            builder.AddAttribute(37, "action", BlicksAdminEndpointRouteBuilderExtensions.AcceptSharedPackagesRoutePattern);
             builder.AddAttribute(38, "class", "accept-shared-packages-form");
             builder.OpenComponent<AntiforgeryToken>(39);
             builder.CloseComponent();

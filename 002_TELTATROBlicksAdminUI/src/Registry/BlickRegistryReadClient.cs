@@ -90,7 +90,7 @@ public sealed class BlickRegistryReadClient(HttpClient httpClient, IErrorLogger 
             try
             {
                 using HttpResponseMessage response = await _httpClient.GetAsync(
-                    "/api/v1/blicks", cancellationToken);
+                    BlickServerRoutes.Blicks, cancellationToken);
                 if (!response.IsSuccessStatusCode)
                 {
                     string reason = $"the registry answered {(int)response.StatusCode} ({response.ReasonPhrase})";
